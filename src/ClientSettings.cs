@@ -184,3 +184,15 @@ public class ClientMapping
     public bool EnableCompression { get; set; } = false;
     public TransportProtocol Protocol { get; set; }
 }
+
+public enum ClientMode
+{
+    Client,
+    Server
+}
+
+public enum TransportProtocol
+{
+    TCP,
+    UDP
+}

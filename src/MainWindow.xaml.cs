@@ -123,6 +123,7 @@ namespace Client.Modern
         private async Task InitializeApp()
         {
             await Task.Delay(500);
+            _isInitialized = true;
             ConnectAsync();
         }
 
