@@ -46,6 +46,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             LogStartup($"App Constructor: InitializeComponent FAILED: {ex.Message}");
+            throw;
         }
         this.UnhandledException += App_UnhandledException;
         LogStartup("App Constructor: End");
@@ -67,10 +68,11 @@ public partial class App : Application
         LogStartup("OnLaunched: Start");
 
         // Check if instance exists
+        _mutex = new Mutex(true, "SS Client Agent", out bool isFirstInstance);
         IntPtr existingWindow = FindWindow(null, "SS Client Agent");
-        // Matches a top-level window by exact title, including hidden ones, so detection holds
-        // only while the running window keeps this title.
-        if (existingWindow != IntPtr.Zero)
+        // Matches a top-level window by exact title, including hidden ones; the mutex also catches
+        // an instance that has no window yet.
+        if (existingWindow != IntPtr.Zero || !isFirstInstance)
         {
             ShowWindow(existingWindow, 9); // SW_RESTORE
             SetForegroundWindow(existingWindow);
@@ -107,6 +109,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             LogStartup($"Launch Error: {ex.Message}\nStack: {ex.StackTrace}");
+            Exit(); // Without a window the app could not be reached
         }
     }
 
@@ -116,7 +119,7 @@ public partial class App : Application
         {
             // Each line gets a time-only stamp, such as "[14:03:27] OnLaunched: Start", and write
             // failures are swallowed so logging never stops startup.
-            System.IO.File.AppendAllText(@"c:\Users\Administrator\Desktop\Private Network 1_Static_ One_Port_Relay\Client.Modern\startup_debug.txt", $"[{DateTime.Now:HH:mm:ss}] {message}\n");
+            System.IO.File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "startup_debug.txt"), $"[{DateTime.Now:HH:mm:ss}] {message}\n");
         }
         catch { /* Ignore logging errors */ }
     }

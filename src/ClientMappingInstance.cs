@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,6 +23,7 @@ namespace Client.Modern
         private readonly IClientStatusReporter _statusReporter;
         private readonly ConcurrentDictionary<string, string> _instanceStatuses;
         private readonly SemaphoreSlim _writeLock = new(1, 1);
+        private readonly CancellationTokenSource _stopCts = new();
         private SslStream? _sslStream;
         private CancellationTokenSource? _cts;
 
@@ -38,6 +40,20 @@ namespace Client.Modern
             _groupMappings = groupMappings;
             Id = mapping.Name;
         }
+
+        // Ends the listener or agent and closes its open tunnels.
+        public void Stop() => _stopCts.Cancel();
+
+        // The relay's certificate must pass the system's checks or be the one kept in tunnel.pfx,
+        // which CERT_UPDATE replaces.
+        public static bool IsRelayCertificate(object sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors)
+        {
+            if (errors == SslPolicyErrors.None) return true;
+            if (certificate == null || !File.Exists("tunnel.pfx")) return false;
+            using var pinned = new X509Certificate2(File.ReadAllBytes("tunnel.pfx"), (string?)null, X509KeyStorageFlags.EphemeralKeySet);
+            return pinned.GetCertHashString() == certificate.GetCertHashString();
+        }
+
         public async Task StartAsync()
         {
             if (_mapping.Mode == ClientMode.Client)
@@ -77,6 +93,7 @@ namespace Client.Modern
 
                 TcpListener listener = new TcpListener(localIp, port);
                 listener.Start();
+                _stopCts.Token.Register(listener.Stop);
                 
                 string bindInfo = localIp == IPAddress.Any ? "LAN" : "Local";
                 _instanceStatuses[Id] = $"Online ({bindInfo}:{port})";
@@ -106,10 +123,11 @@ namespace Client.Modern
                 UpdateTrayStatus();
 
                 var sessions = new ConcurrentDictionary<IPEndPoint, (SslStream ssl, DateTime lastActivity)>();
+                _stopCts.Token.Register(() => { udpListener.Close(); foreach (var s in sessions) s.Value.ssl.Dispose(); });
                 
                 // Cleanup task
                 _ = Task.Run(async () => {
-                    while(true) {
+                    while(!_stopCts.IsCancellationRequested) {
                         await Task.Delay(5000);
                         var now = DateTime.Now;
                         foreach(var s in sessions) {
@@ -148,7 +166,7 @@ namespace Client.Modern
                     ConfigureTcpClient(proxyClient);
                     Stream rawStream = proxyClient.GetStream();
                     
-                    SslStream sslStream = new SslStream(rawStream, false, (s, c, ch, e) => true);
+                    SslStream sslStream = new SslStream(rawStream, false, IsRelayCertificate);
                     await sslStream.AuthenticateAsClientAsync("Tunnel");
                     
                     string token = _settings.AuthToken ?? "";
@@ -181,16 +199,21 @@ namespace Client.Modern
                     }
                     
                     sessionData = (sslStream, DateTime.Now);
-                    sessions[packet.RemoteEndPoint] = sessionData;
-                    _ = TunnelToUdp(sslStream, listener, packet.RemoteEndPoint, sessions);
+                    if (sessions.TryAdd(packet.RemoteEndPoint, sessionData))
+                        _ = TunnelToUdp(sslStream, listener, packet.RemoteEndPoint, sessions);
+                    else
+                    {
+                        // Another packet from this sender opened its session first: send through that one.
+                        proxyClient.Close();
+                        sessionData = sessions[packet.RemoteEndPoint];
+                    }
                 }
                 catch { return; }
             }
             else 
             {
-                // Update activity
-                sessionData = (sessionData.ssl, DateTime.Now);
-                sessions[packet.RemoteEndPoint] = sessionData;
+                // Update activity, unless the session has been removed meanwhile
+                sessions.TryUpdate(packet.RemoteEndPoint, (sessionData.ssl, DateTime.Now), sessionData);
             }
 
             // Forward outgoing data with Support LZ4 SL Protocol
@@ -222,7 +245,9 @@ namespace Client.Modern
                 BitConverter.GetBytes(data.Length).CopyTo(targetBuf, 3);
                 BitConverter.GetBytes(finalSize).CopyTo(targetBuf, 7);
                 
-                await tunnel.WriteAsync(targetBuf, 0, finalSize + 11);
+                await _writeLock.WaitAsync();
+                try { await tunnel.WriteAsync(targetBuf, 0, finalSize + 11); }
+                finally { _writeLock.Release(); }
                 BytesSent += (finalSize + 11);
             }
             catch {}
@@ -287,7 +312,7 @@ namespace Client.Modern
             catch { }
             finally
             {
-                sessions.TryRemove(ep, out _);
+                if (sessions.TryGetValue(ep, out var current) && current.ssl == tunnel) sessions.TryRemove(ep, out _);
                 try { tunnel.Dispose(); } catch {}
             }
         }
@@ -295,6 +320,7 @@ namespace Client.Modern
         {
             using (localClient)
             using (TcpClient proxyClient = new TcpClient())
+            using (_stopCts.Token.Register(() => { localClient.Close(); proxyClient.Close(); }))
             {
                 ConfigureTcpClient(proxyClient);
                 ConfigureTcpClient(localClient);
@@ -310,7 +336,7 @@ namespace Client.Modern
                     await proxyConnectTask;
 
                     using (NetworkStream proxyStream = proxyClient.GetStream())
-                    using (SslStream sslStream = new SslStream(proxyStream, false, (s, c, ch, e) => true))
+                    using (SslStream sslStream = new SslStream(proxyStream, false, IsRelayCertificate))
                     {
                         
                         var authTask = sslStream.AuthenticateAsClientAsync("Tunnel");
@@ -403,7 +429,7 @@ namespace Client.Modern
 
         private async Task StartAgent()
         {
-            while (true)
+            while (!_stopCts.IsCancellationRequested)
             {
                 try
                 {
@@ -411,12 +437,13 @@ namespace Client.Modern
                     UpdateTrayStatus();
 
                     using (var client = new TcpClient())
+                    using (_stopCts.Token.Register(client.Close))
                     {
                         await client.ConnectAsync(_settings.ServerIp, int.Parse(_settings.ServerPort));
                         ConfigureTcpClient(client);
                         
                         var stream = client.GetStream();
-                        using var sslStream = new SslStream(stream, false, (s, c, ch, e) => true); 
+                        using var sslStream = new SslStream(stream, false, IsRelayCertificate); 
                         await sslStream.AuthenticateAsClientAsync("Tunnel");
 
                         string token = _settings.AuthToken ?? "";
@@ -470,7 +497,8 @@ namespace Client.Modern
                         {
                             while (true)
                             {
-                                string? result = await ReadLineAsync(sslStream);
+                                // CERT_UPDATE carries a whole certificate file in base64.
+                                string? result = await ReadLineAsync(sslStream, 0, 65536);
                                 if (result == null) break;
                                 if (string.IsNullOrEmpty(result)) continue; // Ignore Heartbeats
                             
@@ -565,7 +593,7 @@ namespace Client.Modern
             }
         }
 
-        private static async Task<string?> ReadLineAsync(Stream stream, int timeoutMs = 0)
+        private static async Task<string?> ReadLineAsync(Stream stream, int timeoutMs = 0, int maxLength = 1024)
         {
             CancellationTokenSource? cts = null;
             if (timeoutMs > 0)
@@ -577,7 +605,7 @@ namespace Client.Modern
             {
                     var sb = new StringBuilder(128);
                     byte[] b = new byte[1];
-                    while (sb.Length < 1024)
+                    while (sb.Length < maxLength)
                     {
                         int len = await stream.ReadAsync(b, 0, 1, cts?.Token ?? CancellationToken.None);
                         if (len <= 0) return sb.Length > 0 ? sb.ToString().Trim() : null;
@@ -599,13 +627,14 @@ namespace Client.Modern
             {
                 using (var proxyClient = new TcpClient())
                 using (var serviceClient = new TcpClient())
+                using (_stopCts.Token.Register(() => { proxyClient.Close(); serviceClient.Close(); }))
                 {
                     ConfigureTcpClient(proxyClient);
                     ConfigureTcpClient(serviceClient);
 
                     await proxyClient.ConnectAsync(_settings.ServerIp, int.Parse(_settings.ServerPort));
                     
-                    using (var sslStream = new SslStream(proxyClient.GetStream(), false, (s, c, ch, e) => true))
+                    using (var sslStream = new SslStream(proxyClient.GetStream(), false, IsRelayCertificate))
                     {
                         await sslStream.AuthenticateAsClientAsync("Tunnel");
 
@@ -634,11 +663,11 @@ namespace Client.Modern
                             }
                         }
 
-                        // 2. Fallback to the single mapping
-                        if (string.IsNullOrEmpty(host))
+                        // 2. Fallback to the single mapping: a host or port that no mapping names is not served
+                        if (string.IsNullOrEmpty(host) && port == 0)
                         {
-                            host = !string.IsNullOrEmpty(reqHost) ? reqHost : _mapping.LocalHost;
-                            port = reqPort > 0 ? reqPort : int.Parse(_mapping.LocalPort);
+                            host = _mapping.LocalHost;
+                            port = int.Parse(_mapping.LocalPort);
                         }
 
                         if (string.IsNullOrEmpty(host) || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)) host = "127.0.0.1";
@@ -735,6 +764,7 @@ namespace Client.Modern
 
         private void UpdateTrayStatus()
         {
+            if (_stopCts.IsCancellationRequested) return; // A stopped instance no longer reports
             int activeCount = _instanceStatuses.Values.Count(s => s.StartsWith("Online") || s.Contains("Bridging"));
             int totalCount = _instanceStatuses.Count;
             

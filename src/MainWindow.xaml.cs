@@ -117,7 +117,7 @@ namespace Client.Modern
 
         private void DebugLog(string message)
         {
-            try { File.AppendAllText(@"c:\Users\Administrator\Desktop\Private Network 1_Static_ One_Port_Relay\Client.Modern\startup_debug.txt", $"[{DateTime.Now:HH:mm:ss}] [MainWindow] {message}\n"); } catch { }
+            try { File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "startup_debug.txt"), $"[{DateTime.Now:HH:mm:ss}] [MainWindow] {message}\n"); } catch { }
         }
 
         private async Task InitializeApp()
@@ -213,7 +213,7 @@ namespace Client.Modern
                     }
                 }
             }
-            catch (Exception ex) { DebugLog("Import FAILED: " + ex.Message); }
+            catch (Exception ex) { DebugLog("Import FAILED: " + ex.Message); Log("Import Error: " + ex.Message); }
         }
 
         private async void BtnImportCloud_Click(object sender, RoutedEventArgs e)
@@ -349,6 +349,7 @@ namespace Client.Modern
             catch (Exception ex)
             {
                 Log("Error parsing cloud settings: " + ex.Message);
+                throw; // The caller reports the failed import instead of a success
             }
         }
 
@@ -420,7 +421,7 @@ namespace Client.Modern
                 }
                 await connectTask;
 
-                using var sslStream = new SslStream(client.GetStream(), false, (s, c, ch, er) => true);
+                using var sslStream = new SslStream(client.GetStream(), false, ClientMappingInstance.IsRelayCertificate);
                 await sslStream.AuthenticateAsClientAsync("Tunnel");
 
                 var cmd = $"QUERY_DASHBOARD {authToken}\n";
@@ -471,7 +472,7 @@ namespace Client.Modern
             _ = Task.Run(async () => { await Task.Delay(2000); DispatcherQueue.TryEnqueue(() => { var isTask = StartupHelper.IsBootTaskRegistered(); BtnBootTask.Content = isTask ? "Unregister System Boot Task" : "Register as System Boot Task (Admin)"; }); });
         }
 
-        private void BtnDisconnect_Click(object sender, RoutedEventArgs e) { StatusText.Text = "Disconnected"; StatusBadge.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Gray); BtnConnect.IsEnabled = true; BtnDisconnect.IsEnabled = false; }
+        private void BtnDisconnect_Click(object sender, RoutedEventArgs e) { foreach (var instance in _activeInstances) instance.Stop(); StatusText.Text = "Disconnected"; StatusBadge.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Gray); BtnConnect.IsEnabled = true; BtnDisconnect.IsEnabled = false; }
 
         private void SaveAllFields()
         {
@@ -555,7 +556,10 @@ namespace Client.Modern
                 Log("Starting client instances...");
                 StatusText.Text = "Connecting...";
                 StatusBadge.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Orange);
+                foreach (var instance in _activeInstances) instance.Stop();
                 _activeInstances.Clear();
+                // Stopped instances may still write their last status; they write it to the old set.
+                _instanceStatuses = new(StringComparer.OrdinalIgnoreCase);
 
                 if (_settings?.Mappings != null)
                 {

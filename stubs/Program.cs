@@ -1,5 +1,5 @@
 // Starts a stand-in on 127.0.0.1 until Ctrl+C:
-//   relay PORT [--token TOKEN] [--dashboard URL]
+//   relay PORT [--token TOKEN] [--dashboard URL]   (writes its certificate to tunnel.pfx)
 //   dashboard PORT UPDATES_FOLDER
 using Stubs;
 
@@ -7,7 +7,9 @@ string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i 
 
 if (args.Length >= 2 && args[0] == "relay")
 {
-    new Relay(int.Parse(args[1]), Option("--token"), Option("--dashboard")).Start();
+    var relay = new Relay(int.Parse(args[1]), Option("--token"), Option("--dashboard"));
+    File.WriteAllBytes("tunnel.pfx", relay.PublicCertificate);
+    relay.Start();
 }
 else if (args.Length >= 3 && args[0] == "dashboard")
 {

@@ -1,6 +1,7 @@
 // Stand-in for the TLS relay that SS Client Agent connects to; not the real relay. It speaks the
-// one-line commands the client sends (REGISTER, REGISTER_AUTO, CONNECT, DATA, QUERY_DASHBOARD) and
-// pipes each tunnel between a client and the agent that serves its target.
+// one-line commands the client sends (REGISTER, REGISTER_AUTO, CONNECT, DATA, QUERY_DASHBOARD),
+// pipes each tunnel between a client and the agent that serves its target, and can send an agent
+// CERT_UPDATE. Clients trust it through its certificate in their tunnel.pfx.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
@@ -37,6 +38,9 @@ public sealed class Relay
     private readonly ConcurrentDictionary<string, TaskCompletionSource<DataLink>> _pending = new();
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    /// <summary>The certificate without its key, as a client keeps it in tunnel.pfx.</summary>
+    public byte[] PublicCertificate => X509CertificateLoader.LoadCertificate(_certificate.RawData).Export(X509ContentType.Pkcs12);
 
     /// <param name="token">When set, commands carrying another token get an ERROR line.</param>
     /// <param name="dashboardUrl">Handed to clients as DASHBOARD_URL=.</param>
@@ -120,6 +124,28 @@ public sealed class Relay
         finally { _agents.TryRemove(KeyValuePair.Create(targetId, agent)); }
     }
 
+    /// <summary>Sends one line to the agent of targetId, such as CERT_UPDATE.</summary>
+    public Task SendToAgentAsync(string targetId, string line) => _agents[targetId].SendAsync(line);
+
+    /// <summary>Asks the agent of targetId for a tunnel to host:port of mapping name; returns the relay's end.</summary>
+    public async Task<Stream?> OpenTunnelAsync(string targetId, string host, int port, string name)
+    {
+        var link = await RequestAsync(_agents[targetId], host, port, name);
+        if (link != null) await WriteLineAsync(link.Stream, "OK");
+        return link?.Stream;
+    }
+
+    private async Task<DataLink?> RequestAsync(Agent agent, string host, int port, string name)
+    {
+        var connId = Guid.NewGuid().ToString("N");
+        var waiting = new TaskCompletionSource<DataLink>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pending[connId] = waiting;
+        await agent.SendAsync($"CONNECT_REQ {connId} {host} {port} {name}");
+        if (await Task.WhenAny(waiting.Task, Task.Delay(10000)) == waiting.Task) return waiting.Task.Result;
+        _pending.TryRemove(connId, out _);
+        return null;
+    }
+
     private async Task ConnectAsync(SslStream client, string targetId, string name, bool compress, bool udp)
     {
         if (!_agents.TryGetValue(targetId, out var agent))
@@ -127,18 +153,13 @@ public sealed class Relay
             await WriteLineAsync(client, $"ERROR Target {targetId} offline");
             return;
         }
-        var connId = Guid.NewGuid().ToString("N");
-        var waiting = new TaskCompletionSource<DataLink>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pending[connId] = waiting;
         // Port 0 when the agent has not named this mapping yet: the agent then finds it by name.
-        await agent.SendAsync($"CONNECT_REQ {connId} 127.0.0.1 {agent.Ports.GetValueOrDefault(name)} {name}");
-        if (await Task.WhenAny(waiting.Task, Task.Delay(10000)) != waiting.Task)
+        var link = await RequestAsync(agent, "127.0.0.1", agent.Ports.GetValueOrDefault(name), name);
+        if (link == null)
         {
-            _pending.TryRemove(connId, out _);
             await WriteLineAsync(client, "ERROR Agent did not answer");
             return;
         }
-        var link = waiting.Task.Result;
         try
         {
             await WriteLineAsync(link.Stream, "OK");

@@ -25,7 +25,7 @@ public class TunnelTests
     private sealed class Echo
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        public int Accepted;
+        public int Accepted, Open;
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         public Echo()
@@ -37,15 +37,18 @@ public class TunnelTests
                 {
                     var c = await _listener.AcceptTcpClientAsync();
                     Interlocked.Increment(ref Accepted);
-                    _ = c.GetStream().CopyToAsync(c.GetStream());
+                    Interlocked.Increment(ref Open);
+                    _ = c.GetStream().CopyToAsync(c.GetStream()).ContinueWith(_ => Interlocked.Decrement(ref Open));
                 }
             });
         }
     }
 
-    private static Relay StartRelay()
+    // The client trusts the relay through its certificate in tunnel.pfx.
+    private static Relay StartRelay(bool trusted = true)
     {
         var relay = new Relay(0, Token, DashboardUrl);
+        if (trusted) File.WriteAllBytes("tunnel.pfx", relay.PublicCertificate);
         relay.Start();
         return relay;
     }
@@ -135,6 +138,16 @@ public class TunnelTests
         await udp.SendAsync(datagram);
         var reply = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(datagram, reply.Buffer);
+
+        // A burst from a new sender: one tunnel for it, and no datagram lost to overlapping writes.
+        using var burst = new UdpClient();
+        burst.Connect(IPAddress.Loopback, local);
+        for (int round = 0; round < 2; round++)
+        {
+            for (int i = 0; i < 50; i++) await burst.SendAsync(datagram);
+            for (int received = 0; received < 50 * datagram.Length;) received += (await burst.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10))).Buffer.Length;
+        }
+        await Until(() => echo.Open == 2);
     }
 
     [Fact]
@@ -143,7 +156,7 @@ public class TunnelTests
         var web = new Echo();
         var db = new Echo();
         var relay = StartRelay();
-        await StartAgent(relay,
+        var agent = await StartAgent(relay,
             new ClientMapping { Name = "web", TargetId = "PC1", LocalPort = web.Port.ToString(), Mode = ClientMode.Server },
             new ClientMapping { Name = "db", TargetId = "PC1", LocalPort = db.Port.ToString(), Mode = ClientMode.Server });
         int local = FreePort();
@@ -153,6 +166,28 @@ public class TunnelTests
         var payload = Encoding.ASCII.GetBytes("hello db");
         Assert.Equal(payload, await RoundTrip(local, payload));
         Assert.Equal((0, 1), (web.Accepted, db.Accepted));
+
+        // A certificate update longer than a command line is written whole.
+        var certificate = relay.PublicCertificate;
+        await relay.SendToAgentAsync("PC1", "CERT_UPDATE " + Convert.ToBase64String(certificate));
+        await Until(() => agent.Statuses["web"] == "Cert Updated");
+        Assert.Equal(certificate, File.ReadAllBytes("tunnel.pfx"));
+
+        // A host and port that no mapping names reach the group's first mapping, not that port.
+        var other = new Echo();
+        var tunnel = await relay.OpenTunnelAsync("PC1", "127.0.0.1", other.Port, "ghost");
+        await tunnel!.WriteAsync(payload);
+        await tunnel.ReadExactlyAsync(new byte[payload.Length]).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((1, 1, 0), (web.Accepted, db.Accepted, other.Accepted));
+
+        // Disconnect: a stopped agent closes its tunnels; a stopped client frees its port.
+        using var open = new TcpClient();
+        await open.ConnectAsync(IPAddress.Loopback, local);
+        await Until(() => db.Accepted == 2);
+        agent.Instances.Single().Stop();
+        Assert.Equal(0, await open.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        client.Instances.Single().Stop();
+        await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, local));
     }
 
     [Fact]
@@ -172,5 +207,14 @@ public class TunnelTests
         Assert.StartsWith("Error: Reject: ERROR", intruder.Reporter.Last);
 
         await Until(() => agent.Statuses.GetValueOrDefault("srv", "").StartsWith("Disconnected: Registration failed: ERROR"));
+
+        // A relay whose certificate is not the one in tunnel.pfx is refused before any command.
+        var impostor = StartRelay(trusted: false);
+        int spied = FreePort();
+        var fooled = Start(impostor, Token, new ClientMapping { Name = "db", TargetId = "PC1", LocalPort = spied.ToString(), Mode = ClientMode.Client });
+        var fooledAgent = Start(impostor, Token, new ClientMapping { Name = "srv", TargetId = "PC1", LocalPort = "1", Mode = ClientMode.Server });
+        await Until(() => fooled.Statuses.ContainsKey("db"));
+        using (var c3 = new TcpClient()) await c3.ConnectAsync(IPAddress.Loopback, spied);
+        await Until(() => fooled.Statuses["db"].StartsWith("Conn Error:") && fooledAgent.Statuses["srv"].StartsWith("Disconnected:"));
     }
 }
