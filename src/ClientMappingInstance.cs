@@ -785,8 +785,8 @@ namespace Client.Modern
                 client.ReceiveBufferSize = 65536;
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 60); 
-                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 1); 
-                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 5); 
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 1); 
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 5); 
             }
             catch { }
         }
