@@ -74,7 +74,7 @@ public partial class App : Application
         // an instance that has no window yet.
         if (existingWindow != IntPtr.Zero || !isFirstInstance)
         {
-            ShowWindow(existingWindow, 9); // SW_RESTORE
+            ShowWindow(existingWindow, SW_RESTORE);
             SetForegroundWindow(existingWindow);
             LogStartup("Existing window found. Silent exit.");
             // Kill ends the process at once, skipping normal shutdown, so the return below is not

@@ -110,7 +110,7 @@ namespace Client.Modern
 
             if (!hasSettings && !isAutoStart)
             {
-                ShowWindow(WindowNative.GetWindowHandle(this), 3);
+                ShowWindow(WindowNative.GetWindowHandle(this), SW_MAXIMIZE);
             }
             InitializeApp();
         }
@@ -137,7 +137,7 @@ namespace Client.Modern
 
         private void InitializeTray()
         {
-            try { _trayHelper = new StableTrayHelper(() => DispatcherQueue.TryEnqueue(() => { DebugLog("Tray: Open requested"); ShowWindow(WindowNative.GetWindowHandle(this), 3); Activate(); }), () => { DebugLog("Tray: Exit requested"); Application.Current.Exit(); }); }
+            try { _trayHelper = new StableTrayHelper(() => DispatcherQueue.TryEnqueue(() => { DebugLog("Tray: Open requested"); ShowWindow(WindowNative.GetWindowHandle(this), SW_MAXIMIZE); Activate(); }), () => { DebugLog("Tray: Exit requested"); Application.Current.Exit(); }); }
             catch (Exception ex) { DebugLog("InitializeTray FAILED: " + ex.Message); }
         }
 
