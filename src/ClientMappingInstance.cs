@@ -216,7 +216,7 @@ namespace Client.Modern
                 sessions.TryUpdate(packet.RemoteEndPoint, (sessionData.ssl, DateTime.Now), sessionData);
             }
 
-            // Forward outgoing data with Support LZ4 SL Protocol
+            // Forward outgoing data in LZ4 frames
             await UdpToTunnel(packet.Buffer, sessionData.ssl, _mapping.EnableCompression);
         }
         private async Task UdpToTunnel(byte[] data, Stream tunnel, bool compress)
@@ -232,8 +232,7 @@ namespace Client.Modern
                 if (compress)
                 {
                     flags |= 1;
-                    int cs = LZ4Codec.Encode(data, 0, data.Length, targetBuf, 11, maxOut - 11, LZ4Level.L00_FAST);
-                    finalSize = cs;
+                    finalSize = LZ4Codec.Encode(data, 0, data.Length, targetBuf, 11, maxOut - 11, LZ4Level.L00_FAST);
                 }
                 else
                 {

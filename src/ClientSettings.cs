@@ -134,7 +134,7 @@ public class ClientSettings
         if (string.IsNullOrEmpty(AuthToken) || string.IsNullOrEmpty(DashboardApiUrl)) return;
         try {
             // Only these fields are backed up; errors and non-success responses are ignored.
-            var payload = JsonSerializer.Serialize(new { AuthToken, ShowBalloonTip, DarkMode, Mappings }, (JsonSerializerOptions?)null);
+            var payload = JsonSerializer.Serialize(new { AuthToken, ShowBalloonTip, DarkMode, Mappings });
             var dto = new { authToken = AuthToken, agentType = "Client", settingsJson = payload };
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             var apiBase = DashboardApiUrl.TrimEnd('/');
